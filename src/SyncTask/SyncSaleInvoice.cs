@@ -740,9 +740,7 @@ namespace XeroSync.SyncTask
                             }
                             if (creditNote.Status == CreditNote.StatusEnum.AUTHORISED)
                             {
-                                // This log line says "Voided" even though this branch marks the
-                                // credit note approved.
-                                Log.Instance.Write($"Voided Credit Note {creditNote.CreditNoteNumber}");
+                                Log.Instance.Write($"Credit Note {creditNote.CreditNoteNumber} approved");
                                 SaleInvoice iform = new SaleInvoice();
                                 iform.InvoiceNo = creditNote.CreditNoteNumber;
                                 iform.Approved = true;

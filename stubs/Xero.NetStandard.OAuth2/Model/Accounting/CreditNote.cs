@@ -1,0 +1,38 @@
+// Stand-in for the Xero SDK (Xero.NetStandard.OAuth2), which is not served here: the model members XeroSync uses.
+
+using System;
+using System.Collections.Generic;
+
+namespace Xero.NetStandard.OAuth2.Model.Accounting
+{
+    public class CreditNote
+    {
+        public enum TypeEnum
+        {
+            ACCPAYCREDIT,
+            ACCRECCREDIT
+        }
+
+        public enum StatusEnum
+        {
+            DRAFT,
+            AUTHORISED,
+            PAID,
+            VOIDED
+        }
+
+        public Guid? CreditNoteID { get; set; }
+        public TypeEnum? Type { get; set; }
+        public Contact Contact { get; set; }
+        public DateTime? Date { get; set; }
+        public DateTime? DueDate { get; set; }
+        public string CreditNoteNumber { get; set; }
+        public StatusEnum? Status { get; set; }
+        public LineAmountTypes? LineAmountTypes { get; set; }
+        public List<LineItem> LineItems { get; set; }
+        public List<Allocation> Allocations { get; set; }
+        public decimal? AppliedAmount { get; set; }
+        public bool? HasErrors { get; set; }
+        public List<ValidationError> ValidationErrors { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the Xero SDK (Xero.NetStandard.OAuth2), which is not served here: the model members XeroSync uses.
+
+namespace Xero.NetStandard.OAuth2.Model.Accounting
+{
+    public class Phone
+    {
+        public enum PhoneTypeEnum
+        {
+            DEFAULT,
+            MOBILE,
+            FAX
+        }
+
+        public PhoneTypeEnum? PhoneType { get; set; }
+        public string PhoneNumber { get; set; }
+    }
+}
