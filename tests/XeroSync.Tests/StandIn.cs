@@ -85,6 +85,14 @@ namespace XeroSync.Tests
             return Parse(Http.GetStringAsync("state").Result);
         }
 
+        /// <summary>
+        /// What one of the stand-in's routes answers, e.g. a caltaNo list.
+        /// </summary>
+        public JArray Get(string route)
+        {
+            return JArray.Parse(Http.GetStringAsync(route).Result);
+        }
+
         public static JObject Parse(string json)
         {
             using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
