@@ -17,11 +17,6 @@ namespace XeroSync.Tests
             this.standIn = standIn;
         }
 
-        private static string Day(int days)
-        {
-            return DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
-        }
-
         [Fact]
         public void PettyCashSendsEachRecommendedClaimAsReceiptsInAnExpenseClaimAndTakesBackApprovals()
         {
@@ -84,8 +79,8 @@ namespace XeroSync.Tests
 
             JObject state = standIn.State();
             string Paid(JToken invoice) => invoice["PaidAmount"] == null ? "-" : $"{(decimal)invoice["PaidAmount"]} {((string)invoice["PaidDate"]).Substring(0, 10)}";
-            Assert.Equal(new[] { "30 " + Day(-300), "-" }, state["caltano"]["purchaseinvoice"].Select(Paid));
-            Assert.Equal(new[] { "60 " + Day(-340), "-", "0 " + Day(-400) }, state["caltano"]["saleinvoice"].Select(Paid));
+            Assert.Equal(new[] { "30 " + StandIn.Day(-300), "-" }, state["caltano"]["purchaseinvoice"].Select(Paid));
+            Assert.Equal(new[] { "60 " + StandIn.Day(-340), "-", "0 " + StandIn.Day(-400) }, state["caltano"]["saleinvoice"].Select(Paid));
             Assert.DoesNotContain("Sync new customer", output);
             Assert.Equal(5, (int)state["melbenix"]["Clients"][0]["LastSyncVersion"]);
         }

@@ -23,11 +23,6 @@ namespace XeroSync.Tests
             this.standIn = standIn;
         }
 
-        private static JObject Find(JToken list, string field, string value)
-        {
-            return list.Children<JObject>().Single(r => (string)r[field] == value);
-        }
-
         private static string Bill(int id, string number, string vendor, int type = 1, string flag = "Approved")
         {
             return $$"""
@@ -58,12 +53,12 @@ namespace XeroSync.Tests
             string output = standIn.Run("-purchase");
 
             JObject state = standIn.State();
-            JObject contact = Find(state["xero"]["Contacts"], "ContactNumber", "S100");
+            JObject contact = StandIn.Find(state["xero"]["Contacts"], "ContactNumber", "S100");
             Assert.Equal(("Clean Co", "sam@cleanco.example", true, "INPUT"), ((string)contact["Name"], (string)contact["EmailAddress"], (bool)contact["IsSupplier"], (string)contact["AccountsPayableTaxType"]));
             Assert.Equal(new[] { "Sam Lee sam@cleanco.example True" }, contact["ContactPersons"].Select(p => $"{p["FirstName"]} {p["LastName"]} {p["EmailAddress"]} {p["IncludeInEmails"]}"));
             Assert.Equal("MOBILE 0400 111 000", contact["Phones"].Single()["PhoneType"] + " " + contact["Phones"].Single()["PhoneNumber"]);
 
-            JObject bill = Find(state["xero"]["Invoices"], "InvoiceNumber", "B-1");
+            JObject bill = StandIn.Find(state["xero"]["Invoices"], "InvoiceNumber", "B-1");
             Assert.Equal(("ACCPAY", "AUTHORISED", "S100", 250m), ((string)bill["Type"], (string)bill["Status"], (string)bill["Contact"]["ContactNumber"], (decimal)bill["LineItems"].Single()["UnitAmount"]));
             Assert.Equal(DateTime.Today.AddDays(25), DateTime.Parse((string)bill["DueDate"]));
             Assert.Equal(("B-1.pdf", "JVBERi0xLjQ="), ((string)bill["Attachments"][0]["FileName"], (string)bill["Attachments"][0]["Content"]));
@@ -119,7 +114,7 @@ namespace XeroSync.Tests
             JObject state = standIn.State();
             Assert.Equal(new[] { "B-DRAFT AUTHORISED", "B-AUTH AUTHORISED", "B-PAID PAID" }, state["xero"]["Invoices"].Select(i => i["InvoiceNumber"] + " " + i["Status"]));
             Assert.Equal(new[] { "SC-DRAFT AUTHORISED", "SC-NEW AUTHORISED" }, state["xero"]["CreditNotes"].Select(c => c["CreditNoteNumber"] + " " + c["Status"]));
-            JObject creditNote = Find(state["xero"]["CreditNotes"], "CreditNoteNumber", "SC-NEW");
+            JObject creditNote = StandIn.Find(state["xero"]["CreditNotes"], "CreditNoteNumber", "SC-NEW");
             Assert.Equal(("ACCPAYCREDIT", 30m), ((string)creditNote["Type"], (decimal)creditNote["LineItems"][0]["UnitAmount"]));
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, state["caltano"]["integrationstatus"].Where(s => (string)s["ActionName"] == "Approve Purchase Invoice").Select(s => (int)s["RecordID"]));
             Assert.Contains("Can not locate contact with code S999", output);
@@ -144,10 +139,9 @@ namespace XeroSync.Tests
             standIn.Run("-purchase");
 
             JToken caltaNo = standIn.State()["caltano"]["purchaseinvoice"];
-            string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
             JObject paid = (JObject)caltaNo[1], credit = (JObject)caltaNo[4];
-            Assert.Equal((60m, Day(-4), true), ((decimal)paid["PaidAmount"], ((string)paid["PaidDate"]).Substring(0, 10), (bool)paid["Approved"]));
-            Assert.Equal((10m, Day(-1), true), ((decimal)credit["PaidAmount"], ((string)credit["PaidDate"]).Substring(0, 10), (bool)credit["Approved"]));
+            Assert.Equal((60m, StandIn.Day(-4), true), ((decimal)paid["PaidAmount"], ((string)paid["PaidDate"]).Substring(0, 10), (bool)paid["Approved"]));
+            Assert.Equal((10m, StandIn.Day(-1), true), ((decimal)credit["PaidAmount"], ((string)credit["PaidDate"]).Substring(0, 10), (bool)credit["Approved"]));
             Assert.Equal(new bool?[] { null, null, true, true, null, true }, caltaNo.Select(b => (bool?)b["Voided"]));
             Assert.Null(caltaNo[0]["PaidAmount"]);
         }
@@ -174,9 +168,9 @@ namespace XeroSync.Tests
             Assert.True(task.SyncInvoicePaymentFromXero());
 
             JObject state = standIn.State();
-            JObject recommended = Find(state["xero"]["Invoices"], "InvoiceNumber", "B-R");
+            JObject recommended = StandIn.Find(state["xero"]["Invoices"], "InvoiceNumber", "B-R");
             Assert.Equal(("AUTHORISED", "B-R.pdf"), ((string)recommended["Status"], (string)recommended["Attachments"].Single()["FileName"]));
-            Assert.Equal("AUTHORISED", (string)Find(state["xero"]["Invoices"], "InvoiceNumber", "B-N")["Status"]);
+            Assert.Equal("AUTHORISED", (string)StandIn.Find(state["xero"]["Invoices"], "InvoiceNumber", "B-N")["Status"]);
             Assert.Equal(new[] { 1, 2 }, state["caltano"]["integrationstatus"].Select(s => (int)s["RecordID"]));
             Assert.Equal(45m, (decimal)state["caltano"]["purchaseinvoice"][2]["PaidAmount"]);
         }

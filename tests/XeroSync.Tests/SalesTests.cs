@@ -20,11 +20,6 @@ namespace XeroSync.Tests
             this.standIn = standIn;
         }
 
-        private static JObject Find(JToken list, string field, string value)
-        {
-            return list.Children<JObject>().Single(r => (string)r[field] == value);
-        }
-
         private static string Status(int id)
         {
             return $$"""{"FormCaption":"Sale Invoice Details","ActionName":"Create Sales Invoice","RecordID":{{id}},"Result":0}""";
@@ -56,14 +51,14 @@ namespace XeroSync.Tests
             string output = standIn.Run("-sales");
 
             JObject xero = (JObject)standIn.State()["xero"];
-            JObject contact = Find(xero["Contacts"], "ContactNumber", "D100");
+            JObject contact = StandIn.Find(xero["Contacts"], "ContactNumber", "D100");
             Assert.Equal(("Cafe Aroma (D100)", "accounts@aroma.example", "51824753556", "OUTPUT", true),
                 ((string)contact["Name"], (string)contact["EmailAddress"], (string)contact["TaxNumber"], (string)contact["AccountsReceivableTaxType"], (bool)contact["IsCustomer"]));
             Assert.Equal(("STREET", "1 George St", "Sydney", "NSW", "2000"), ((string)contact["Addresses"][0]["AddressType"], (string)contact["Addresses"][0]["AddressLine1"],
                 (string)contact["Addresses"][0]["City"], (string)contact["Addresses"][0]["Region"], (string)contact["Addresses"][0]["PostalCode"]));
             Assert.Equal(new[] { "DEFAULT 02 9000 1000", "FAX 02 9000 1001" }, contact["Phones"].Select(p => p["PhoneType"] + " " + p["PhoneNumber"]));
 
-            JObject invoice = Find(xero["Invoices"], "InvoiceNumber", "INV-1");
+            JObject invoice = StandIn.Find(xero["Invoices"], "InvoiceNumber", "INV-1");
             Assert.Equal(("ACCREC", "AUTHORISED", "Exclusive", "D100"), ((string)invoice["Type"], (string)invoice["Status"], (string)invoice["LineAmountTypes"], (string)invoice["Contact"]["ContactNumber"]));
             Assert.Equal(new[] { "1 x 100 Rent", "1 x 40 Outgoings" }, invoice["LineItems"].Select(l => $"{l["Quantity"]} x {l["UnitAmount"]} {l["Description"]}"));
             Assert.Equal(("INV 1.pdf", "JVBERi0xLjQ="), ((string)invoice["Attachments"][0]["FileName"], (string)invoice["Attachments"][0]["Content"]));
@@ -96,10 +91,10 @@ namespace XeroSync.Tests
             JObject state = standIn.State();
             JToken contacts = state["xero"]["Contacts"];
             Assert.Equal(3, contacts.Count());
-            JObject d200 = Find(contacts, "ContactNumber", "D200");
+            JObject d200 = StandIn.Find(contacts, "ContactNumber", "D200");
             Assert.Equal(("Bistro Nine (D200)", "9 George St", "0400 000 200"), ((string)d200["Name"], (string)d200["Addresses"][0]["AddressLine1"], (string)d200["Phones"][0]["PhoneNumber"]));
-            Assert.Equal("02 4444 0000", (string)Find(contacts, "ContactNumber", "D400")["Phones"][0]["PhoneNumber"]);
-            Assert.Null(Find(contacts, "ContactNumber", "D500")["Addresses"]);
+            Assert.Equal("02 4444 0000", (string)StandIn.Find(contacts, "ContactNumber", "D400")["Phones"][0]["PhoneNumber"]);
+            Assert.Null(StandIn.Find(contacts, "ContactNumber", "D500")["Addresses"]);
             Assert.Contains("Can not import customer Stall Co, customer is missing debtor id", output);
             Assert.Contains(state["caltano"]["integrationstatus"], s => (string)s["ActionName"] == "Create Tenant" && (int)s["RecordID"] == 2);
         }
@@ -121,7 +116,7 @@ namespace XeroSync.Tests
             string output = standIn.Run("-sales");
 
             JObject state = standIn.State();
-            JObject creditNote = Find(state["xero"]["CreditNotes"], "CreditNoteNumber", "CN-1");
+            JObject creditNote = StandIn.Find(state["xero"]["CreditNotes"], "CreditNoteNumber", "CN-1");
             Assert.Equal(("ACCRECCREDIT", "AUTHORISED", 20m), ((string)creditNote["Type"], (string)creditNote["Status"], (decimal)creditNote["LineItems"][0]["UnitAmount"]));
             Assert.Equal(new[] { "INV-OLD", "INV-DEL" }, state["xero"]["Invoices"].Select(i => (string)i["InvoiceNumber"]));
             Assert.Equal("VOIDED", (string)state["xero"]["Invoices"][1]["Status"]);
@@ -154,11 +149,10 @@ namespace XeroSync.Tests
             string output = standIn.Run("-sales");
 
             JToken caltaNo = standIn.State()["caltano"]["saleinvoice"];
-            string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
-            JObject paid = Find(caltaNo, "InvoiceNo", "INV-P"), credit = Find(caltaNo, "InvoiceNo", "CN-A");
-            Assert.Equal((41m, Day(-3), true), ((decimal)paid["PaidAmount"], ((string)paid["PaidDate"]).Substring(0, 10), (bool)paid["Approved"]));
-            Assert.Equal((16m, Day(-2), true), ((decimal)credit["PaidAmount"], ((string)credit["PaidDate"]).Substring(0, 10), (bool)credit["Approved"]));
-            Assert.True(new[] { "INV-V", "INV-D", "CN-V" }.All(n => (bool?)Find(caltaNo, "InvoiceNo", n)["Voided"] == true));
+            JObject paid = StandIn.Find(caltaNo, "InvoiceNo", "INV-P"), credit = StandIn.Find(caltaNo, "InvoiceNo", "CN-A");
+            Assert.Equal((41m, StandIn.Day(-3), true), ((decimal)paid["PaidAmount"], ((string)paid["PaidDate"]).Substring(0, 10), (bool)paid["Approved"]));
+            Assert.Equal((16m, StandIn.Day(-2), true), ((decimal)credit["PaidAmount"], ((string)credit["PaidDate"]).Substring(0, 10), (bool)credit["Approved"]));
+            Assert.True(new[] { "INV-V", "INV-D", "CN-V" }.All(n => (bool?)StandIn.Find(caltaNo, "InvoiceNo", n)["Voided"] == true));
             Assert.Contains("Credit Note CN-A approved", output);
         }
     }

@@ -93,6 +93,19 @@ namespace XeroSync.Tests
             return JArray.Parse(Http.GetStringAsync(route).Result);
         }
 
+        public static JObject Find(JToken list, string field, string value)
+        {
+            return list.Children<JObject>().Single(r => (string)r[field] == value);
+        }
+
+        /// <summary>
+        /// The date of today plus days, as the start of a stored date reads.
+        /// </summary>
+        public static string Day(int days)
+        {
+            return DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
+        }
+
         public static JObject Parse(string json)
         {
             using (var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })
