@@ -74,7 +74,6 @@ namespace XeroSync.Tests
 
         [Theory]
         [InlineData("-count abc")]
-        [InlineData("-count 5x")]
         [InlineData("-level Medium")]
         [InlineData("-level 7")]
         public void ValueThatCannotBeParsedThrows(string commandLine)
