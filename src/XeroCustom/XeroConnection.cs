@@ -49,7 +49,7 @@ namespace XeroSync.XeroCustom
             // syncing.
             m_Client = XeroSync.caltaNo.MelbenixConnection.Instance.Xero.GetClientDetail();
 
-            if(m_Client != null)
+            if(m_Client != null && m_Client.ClientID != 0)
             {
                 if(DateTime.Now > m_Client.TokenExpiryDate)
                     m_Client = XeroSync.caltaNo.MelbenixConnection.Instance.Xero.RefreshToken();

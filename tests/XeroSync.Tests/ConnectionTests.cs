@@ -48,6 +48,21 @@ namespace XeroSync.Tests
         }
 
         [Fact]
+        public void SyncWithAClientCodeTheServiceDoesNotKnowStopsBeforeRefreshingOrSyncing()
+        {
+            standIn.Reset(StandIn.Data(Version42, OneTaxRate, StandIn.Client.Replace("DEMO", "OTHER").Replace("today+1", "today-1")));
+            string before = standIn.State().ToString();
+
+            string output = standIn.Run("-taxrate");
+
+            Assert.Contains("MELBENIX Xero API Error: NotFound - Client DEMO is not known", output);
+            Assert.DoesNotContain("Refresh token started", output);
+            Assert.DoesNotContain("Sync tax code started", output);
+            Assert.DoesNotContain("401", output);
+            Assert.Equal(before, standIn.State().ToString());
+        }
+
+        [Fact]
         public void ExpiredTokenIsRefreshedAndTheSyncVersionBecomesTheHighestRecordVersion()
         {
             string expired = StandIn.Client.Replace("today+1", "today-1");
