@@ -59,8 +59,10 @@ namespace XeroSync.CommandLineParser
 		private void Initialise()
 		{
 			// Optional value that must not start with "-" or "/", so a following switch is not
-			// taken as this switch's value. The leading ")" closes the group opened by GetPattern.
-			ValuePattern = @")(?<value>((?!-|/)(\S+)){0,1})";
+			// taken as this switch's value. After a space only a boolean word is taken, so a
+			// following non-switch argument is left alone. The leading ")" closes the group opened
+			// by GetPattern.
+			ValuePattern = @")(?<value>((?<=[:=])(?!-|/)\S+|(true|false|yes|no|on|off)(?=\s|$)){0,1})";
 			// Default held when the switch does not appear.
 			SwitchValue = false;
 			TypeName = "Boolean";

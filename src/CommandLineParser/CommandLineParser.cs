@@ -86,13 +86,13 @@ namespace XeroSync.CommandLineParser
 		/// <param name="args">array of command line arguments</param>
 		public void Parse(string[] args)
 		{
-			// Arguments are rejoined with single spaces, so quoting from the original shell split
-			// is lost.
+			// Arguments are rejoined with single spaces; one holding a space is put back in double
+			// quotes, so it stays one value.
 			StringBuilder sb = new StringBuilder();
 			foreach (string value in args)
 			{
 				if (sb.Length > 0) sb.Append(" ");
-				sb.Append(value);
+				sb.Append(value.Contains(" ") ? "\"" + value + "\"" : value);
 			}
 			Parse(sb.ToString(), false);
 		}
@@ -198,7 +198,7 @@ namespace XeroSync.CommandLineParser
 		{
 			// The first token, quoted or not, is taken as the program name and the rest kept as
 			// the remainder.
-			Regex expression = new Regex(@"^(?<commandLine>("".+""|(\S)+))(?<remainder>.+)", RegexOptions.ExplicitCapture);
+			Regex expression = new Regex(@"^(?<commandLine>(""[^""]*""|(\S)+))(?<remainder>.+)", RegexOptions.ExplicitCapture);
 			Match match = expression.Match(commandLine);
 			// A Groups lookup never returns null, so this branch never runs; when nothing matches,
 			// an empty remainder comes back.

@@ -96,9 +96,12 @@ namespace XeroSync.SyncTask
                 // Only customers changed since the last recorded sync version are sent here.
                 foreach(XeroSync.Model.Customer customer in XeroSync.caltaNo.MelbenixConnection.Instance.Customer.ListByVersion(XeroSync.XeroCustom.XeroConnection.Instance.Client.LastSyncVersion))
                 {
-                    // No contact ID is known here, so the update relies on the contact number to
-                    // find the contact.
-                    this.UpdateCustomer(Guid.Empty, customer);
+                    // The update is sent to the contact's ID, so the contact is first found by
+                    // its contact number.
+                    string where = string.Format("ContactNumber == \"{0}\"", customer.DebtorCode);
+                    Contacts contacts = XeroCustom.XeroConnection.Instance.API.GetContactsAsync(XeroCustom.XeroConnection.Instance.Client.AccessToken, XeroCustom.XeroConnection.Instance.Client.TenantID, null, where, null, null, null, null).GetAwaiter().GetResult();
+                    if(customer.DebtorCode != "" && contacts != null && contacts._Contacts.Count > 0)
+                        this.UpdateCustomer(contacts._Contacts.First<Contact>().ContactID, customer);
                 }
             }
             catch(Exception ex)
@@ -230,8 +233,7 @@ namespace XeroSync.SyncTask
             Contact updatedContact = new Contact();
             try
             {
-                // An empty ID leaves ContactID unset so the service matches on contact number
-                // instead.
+                // An empty ID leaves ContactID unset on the contact sent.
                 if(id != Guid.Empty)
                     updatedContact.ContactID = id;
                 updatedContact.ContactNumber = customer.DebtorCode;

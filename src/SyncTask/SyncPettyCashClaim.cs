@@ -174,14 +174,15 @@ namespace XeroSync.SyncTask
             // If successful, result contains the receipt created by Xero. Output its results.
             if (result != null && result._Receipts.Count > 0)
             {
-                // A receipt returned with validation errors is still returned to the caller, so
-                // CreateExpenseClaim adds its ReceiptID to the claim.
+                // A receipt returned with validation errors was not created, so null is returned
+                // and CreateExpenseClaim leaves it out of the claim.
                 if (result._Receipts.First().ValidationErrors != null && result._Receipts.First().ValidationErrors.Count > 0)
                 {
                     foreach (var err in result._Receipts.First().ValidationErrors)
                     {
                         Log.Instance.Write(string.Format("Validation Error: {0}", err.Message));
                     }
+                    result = null;
                 }
                 else
                 {
@@ -191,7 +192,7 @@ namespace XeroSync.SyncTask
                     // Get Receipt from MELBENIX
                     if (item.DocumentID > 0 && item.GetFilename() != String.Empty)
                     {
-                        Stream attachment = MelbenixConnection.Instance.GetDocument(item.DocumentID);
+                        using Stream attachment = MelbenixConnection.Instance.GetDocument(item.DocumentID);
                         if (attachment != null)
                         {
                             byte[] data = null;

@@ -196,7 +196,7 @@ namespace XeroSync.SyncTask
                                     // skipped.
                                     if (doc.DocumentID > 0 && doc.GetFilename() != "")
                                     {
-                                        Stream documentStream = MelbenixConnection.Instance.GetDocument(doc.DocumentID);
+                                        using Stream documentStream = MelbenixConnection.Instance.GetDocument(doc.DocumentID);
 
                                         if (documentStream != null)
                                         {
@@ -320,7 +320,7 @@ namespace XeroSync.SyncTask
                                 {
                                     if (doc.DocumentID > 0 && doc.GetFilename() != "")
                                     {
-                                        Stream documentStream = MelbenixConnection.Instance.GetDocument(doc.DocumentID);
+                                        using Stream documentStream = MelbenixConnection.Instance.GetDocument(doc.DocumentID);
 
                                         if (documentStream != null)
                                         {
@@ -532,6 +532,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write(String.Format("Xero API Error: {0}", ex.Message));
+                success = false;
             }
             catch (Exception ex)
             {
@@ -612,6 +613,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write(String.Format("Xero API Error: {0}", ex.Message));
+                success = false;
             }
             catch (Exception ex)
             {
@@ -682,6 +684,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write(String.Format("Xero API Error: {0}", ex.Message));
+                success = false;
             }
             catch (Exception ex)
             {
@@ -718,10 +721,9 @@ namespace XeroSync.SyncTask
                 {
                     foreach (Payment payment in apCreditPayments._Payments)
                     {
-                        // Matching uses Contains rather than equality, so an invoice number that
-                        // is a substring of another, such as "CN1" within "CN10", lands on the
-                        // same entry and its amounts are combined.
-                        var creditNote = payAllocs.Find(x => x.InvoiceNo.Contains(payment.Invoice.InvoiceNumber) && x.VendorCode.Contains(payment.Invoice.Contact.ContactNumber));
+                        // Refunds of the same credit note number and supplier land on the same
+                        // entry and their amounts are combined.
+                        var creditNote = payAllocs.Find(x => x.InvoiceNo == payment.Invoice.InvoiceNumber && x.VendorCode == payment.Invoice.Contact.ContactNumber);
 
                         if (creditNote != null)
                         {
@@ -775,7 +777,7 @@ namespace XeroSync.SyncTask
                                 }
                             }
 
-                            var cnAlloc = payAllocs.Find(x => x.InvoiceNo.Contains(creditNote.CreditNoteNumber) && x.VendorCode.Contains(creditNote.Contact.ContactNumber));
+                            var cnAlloc = payAllocs.Find(x => x.InvoiceNo == creditNote.CreditNoteNumber && x.VendorCode == creditNote.Contact.ContactNumber);
 
                             if (cnAlloc != null)
                             {
@@ -813,6 +815,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write(String.Format("Xero API Error: {0}", ex.Message));
+                success = false;
             }
             catch (Exception ex)
             {
@@ -881,6 +884,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write(String.Format("Xero API Error: {0}", ex.Message));
+                success = false;
             }
             catch (Exception ex)
             {
@@ -941,7 +945,7 @@ namespace XeroSync.SyncTask
                     {
                         if (doc.DocumentID > 0 && doc.GetFilename() != "")
                         {
-                            Stream documentStream = MelbenixConnection.Instance.GetDocument(doc.DocumentID);
+                            using Stream documentStream = MelbenixConnection.Instance.GetDocument(doc.DocumentID);
 
                             if (documentStream != null)
                             {

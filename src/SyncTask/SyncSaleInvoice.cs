@@ -153,7 +153,7 @@ namespace XeroSync.SyncTask
                                     // Documents with no id or an empty file name are skipped.
                                     if (doc.DocumentID > 0 && doc.GetFilename() != "")
                                     {
-                                        var stream = caltaNo.MelbenixConnection.Instance.GetDocument(doc.DocumentID);
+                                        using var stream = caltaNo.MelbenixConnection.Instance.GetDocument(doc.DocumentID);
                                         if (stream != null)
                                         {
                                             // The document stream is buffered into a byte array
@@ -273,7 +273,7 @@ namespace XeroSync.SyncTask
                                     {
                                         if (doc.DocumentID > 0 && doc.GetFilename() != "")
                                         {
-                                            var stream = caltaNo.MelbenixConnection.Instance.GetDocument(doc.DocumentID);
+                                            using var stream = caltaNo.MelbenixConnection.Instance.GetDocument(doc.DocumentID);
                                             if (stream != null)
                                             {
                                                 byte[] data;
@@ -519,6 +519,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write($"Xero API Error: {ex.Message}");
+                result = false;
             }
             catch (Exception ex)
             {
@@ -581,6 +582,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write($"Xero API Error: {ex.Message}");
+                result = false;
             }
             catch (Exception ex)
             {
@@ -614,12 +616,10 @@ namespace XeroSync.SyncTask
                 {
                     foreach (Payment payment in refunds._Payments)
                     {
-                        // Refund payments are merged into any entry whose InvoiceNo contains this
-                        // refund's number as a substring, so one invoice number that sits inside
-                        // another (e.g. "CN1" in "CN10") folds both refunds into one row. Repeated
-                        // refunds on the same credit note add up here, and the row keeps the
-                        // latest payment date.
-                        SaleInvoicePayment paymentItem = payments.Find(x => x.InvoiceNo.Contains(payment.Invoice.InvoiceNumber));
+                        // Refund payments are merged into the entry with this refund's credit note
+                        // number. Repeated refunds on the same credit note add up here, and the
+                        // row keeps the latest payment date.
+                        SaleInvoicePayment paymentItem = payments.Find(x => x.InvoiceNo == payment.Invoice.InvoiceNumber);
                         if (paymentItem != null)
                         {
                             paymentItem.PaidAmount += Convert.ToDecimal(payment.Amount);
@@ -666,10 +666,10 @@ namespace XeroSync.SyncTask
                             }
 
                             // Credit note allocations are merged into the same list as the refunds
-                            // using the same substring match. One credit note with both a refund
-                            // and allocations therefore produces a single row holding the sum,
-                            // dated by the later of the two.
-                            SaleInvoicePayment paymentItem = payments.Find(x => x.InvoiceNo.Contains(creditNote.CreditNoteNumber));
+                            // by the same number. One credit note with both a refund and
+                            // allocations therefore produces a single row holding the sum, dated
+                            // by the later of the two.
+                            SaleInvoicePayment paymentItem = payments.Find(x => x.InvoiceNo == creditNote.CreditNoteNumber);
                             if (paymentItem != null)
                             {
                                 paymentItem.PaidAmount += paid;
@@ -699,6 +699,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write($"Xero API Error: {ex.Message}");
+                result = false;
             }
             catch (Exception ex)
             {
@@ -753,6 +754,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write($"Xero API Error: {ex.Message}");
+                result = false;
             }
             catch (Exception ex)
             {
@@ -825,6 +827,7 @@ namespace XeroSync.SyncTask
             catch (ApiException ex)
             {
                 Log.Instance.Write($"Xero API Error: {ex.Message}");
+                result = false;
             }
             catch (Exception ex)
             {

@@ -113,9 +113,12 @@ namespace XeroSync.SyncTask
                 {
                     foreach (Supplier supplier in suppliers)
                     {
-                        // Passes Guid.Empty, so the contact carries no ContactID and the service
-                        // has to match it by other fields.
-                        UpdateSupplier(Guid.Empty, supplier);
+                        // The update is sent to the contact's ID, so the contact is first found
+                        // by its contact number (the vendor code).
+                        var where = string.Format("ContactNumber == \"{0}\"", supplier.VendorCode);
+                        Contacts contacts = XeroConnection.Instance.API.GetContactsAsync(XeroConnection.Instance.Client.AccessToken, XeroConnection.Instance.Client.TenantID, null, where).GetAwaiter().GetResult();
+                        if (supplier.VendorCode != "" && contacts != null && contacts._Contacts.Count > 0)
+                            UpdateSupplier(contacts._Contacts.First().ContactID.Value, supplier);
                     }
                 }
             }

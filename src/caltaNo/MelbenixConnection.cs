@@ -41,10 +41,10 @@ namespace XeroSync.caltaNo
             try
             {
                 var address = Settings.caltaNoURL;
-                var client = new HttpClient { BaseAddress = new Uri(address) };
+                using var client = new HttpClient { BaseAddress = new Uri(address) };
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // Blocks until the PUT completes.
-                HttpResponseMessage response = client.PutAsJsonAsync("system/integrationstatus", item).Result;
+                using HttpResponseMessage response = client.PutAsJsonAsync("system/integrationstatus", item).Result;
                 if (response.IsSuccessStatusCode)
                 {
                     // On success only the reason phrase is logged.
@@ -73,9 +73,9 @@ namespace XeroSync.caltaNo
         {
             var maxversion = 0;
             var address = Settings.caltaNoURL;
-            var client = new System.Net.Http.HttpClient { BaseAddress = new Uri(address) };
+            using var client = new System.Net.Http.HttpClient { BaseAddress = new Uri(address) };
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            HttpResponseMessage response = client.GetAsync("system/maxrecordversion").Result;
+            using HttpResponseMessage response = client.GetAsync("system/maxrecordversion").Result;
             if (response.IsSuccessStatusCode)
             {
                 try
@@ -102,7 +102,7 @@ namespace XeroSync.caltaNo
             try
             {
                 var address = Settings.caltaNoURL;
-                var client = new System.Net.Http.HttpClient { BaseAddress = new Uri(address) };
+                using var client = new System.Net.Http.HttpClient { BaseAddress = new Uri(address) };
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 // Returns null on failure, so callers must check before reading.
                 HttpResponseMessage resp = client.GetAsync(string.Format("document/document/{0}", documentID)).Result;
@@ -126,7 +126,7 @@ namespace XeroSync.caltaNo
             {
                 extension = "." + extension;
             }
-            var key = Registry.ClassesRoot.OpenSubKey(extension, writable: false);
+            using var key = Registry.ClassesRoot.OpenSubKey(extension, writable: false);
             object keyValue = key?.GetValue("Content Type", null);
             // An unregistered extension or one without a "Content Type" value gives an empty
             // string, never null.

@@ -46,13 +46,13 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
 				// Relative URI resolves against BaseAddress, so the base URL needs a trailing
 				// slash for the controller to be appended rather than replace the last segment.
-				HttpResponseMessage response = client.GetAsync(controller).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(controller).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
                 {
 					list = response.Content.ReadAsAsync<List<T>>().Result;  // Blocking call!
@@ -84,7 +84,7 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
@@ -92,7 +92,7 @@ namespace XeroSync.caltaNo
 				// "saleinvoice/Syncsaleinvoice/12".
 				string url = string.Format("{0}/Sync{1}/{2}", controller, action, version);
 
-				HttpResponseMessage response = client.GetAsync(url).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(url).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					list = response.Content.ReadAsAsync<List<T>>().Result;  // Blocking call!
@@ -121,12 +121,12 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
 				// Fixed sub-route; the action name plays no part here.
-				HttpResponseMessage response = client.GetAsync(string.Format("{0}/recommended", controller)).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(string.Format("{0}/recommended", controller)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					list = response.Content.ReadAsAsync<List<T>>().Result;  // Blocking call!
@@ -155,11 +155,11 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-				HttpResponseMessage response = client.GetAsync(string.Format("{0}/approved", controller)).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(string.Format("{0}/approved", controller)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					list = response.Content.ReadAsAsync<List<T>>().Result;  // Blocking call!
@@ -189,11 +189,11 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-				HttpResponseMessage response = client.GetAsync(string.Format("{0}/deleted", controller)).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(string.Format("{0}/deleted", controller)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					list = response.Content.ReadAsAsync<List<T>>().Result;  // Blocking call!
@@ -224,12 +224,12 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
 				// POST creates; the body is the item serialised as JSON.
-				HttpResponseMessage response = client.PostAsJsonAsync(string.Format("{0}/{1}", controller, action), item).Result;  // Blocking call!
+				using HttpResponseMessage response = client.PostAsJsonAsync(string.Format("{0}/{1}", controller, action), item).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					// On success only the reason phrase is logged; the response body is not read.
@@ -261,12 +261,12 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
 				// Same route as Create but with PUT, so the server picks create or update by verb.
-				HttpResponseMessage response = client.PutAsJsonAsync(string.Format("{0}/{1}", controller, action), item).Result;  // Blocking call!
+				using HttpResponseMessage response = client.PutAsJsonAsync(string.Format("{0}/{1}", controller, action), item).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					Log.Instance.Write(response.ReasonPhrase);

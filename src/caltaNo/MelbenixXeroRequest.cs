@@ -23,12 +23,12 @@ namespace XeroSync.caltaNo
 			Client client = new Client();
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri(Settings.MelbenixXeroURL);
 				httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
 				// Route is "Client/Client/{ClientCode}".
-				HttpResponseMessage response = httpClient.GetAsync(string.Format("{0}/{1}/{2}", "Client", "Client", Settings.ClientCode)).Result;  // Blocking call!
+				using HttpResponseMessage response = httpClient.GetAsync(string.Format("{0}/{1}/{2}", "Client", "Client", Settings.ClientCode)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					client = response.Content.ReadAsAsync<Client>().Result;  // Blocking call!
@@ -64,11 +64,11 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.MelbenixXeroURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-				HttpResponseMessage response = client.GetAsync(string.Format("{0}/{1}/{2}", "Client", "SendRequest", Settings.ClientCode)).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(string.Format("{0}/{1}/{2}", "Client", "SendRequest", Settings.ClientCode)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					isSuccessful = true;
@@ -102,11 +102,11 @@ namespace XeroSync.caltaNo
 			Client client = new Client();
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri(Settings.MelbenixXeroURL);
 				httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-				HttpResponseMessage response = httpClient.GetAsync(string.Format("{0}/{1}/{2}", "Client", "RefreshToken", Settings.ClientCode)).Result;  // Blocking call!
+				using HttpResponseMessage response = httpClient.GetAsync(string.Format("{0}/{1}/{2}", "Client", "RefreshToken", Settings.ClientCode)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					client = response.Content.ReadAsAsync<Client>().Result;  // Blocking call!
@@ -141,11 +141,11 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.MelbenixXeroURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-				HttpResponseMessage response = client.GetAsync(string.Format("{0}/{1}/{2}?version={3}", "Client", "UpdateSyncVersion", Settings.ClientCode, version)).Result;  // Blocking call!
+				using HttpResponseMessage response = client.GetAsync(string.Format("{0}/{1}/{2}?version={3}", "Client", "UpdateSyncVersion", Settings.ClientCode, version)).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					isSuccessful = true;

@@ -26,12 +26,12 @@ namespace XeroSync.caltaNo
 
 			try
 			{
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri(Settings.caltaNoURL);
 				client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
 				// Route is built from the action name, giving "saleinvoice/payment".
-				HttpResponseMessage response = client.PutAsJsonAsync(string.Format("{0}/payment", action), payment).Result;  // Blocking call!
+				using HttpResponseMessage response = client.PutAsJsonAsync(string.Format("{0}/payment", action), payment).Result;  // Blocking call!
 				if (response.IsSuccessStatusCode)
 				{
 					Log.Instance.Write(response.ReasonPhrase);

@@ -75,13 +75,11 @@ namespace StubServer
         }
 
         /// <summary>
-        /// Only the fields sent change. A contact sent without an id is found by its ContactNumber.
+        /// Only the fields sent change. The record is the one whose id the route holds.
         /// </summary>
         private static void Update(State state, Exchange exchange, string collection, JObject record)
         {
             JObject item = ItemsOf(exchange, collection).First();
-            if (record == null && collection == "Contacts" && item["ContactID"] == null && !string.IsNullOrEmpty((string)item["ContactNumber"]))
-                record = state.List("xero", collection).Children<JObject>().FirstOrDefault(c => (string)c["ContactNumber"] == (string)item["ContactNumber"]);
             if (record == null)
             {
                 exchange.Send(404, "No such record");

@@ -19,6 +19,9 @@ namespace XeroSync.Tests
 
         [CommandLineSwitch("level", "A level")]
         public Level Level { get; set; }
+
+        [CommandLineSwitch("verbose", "Verbose")]
+        public bool Verbose { get; set; }
     }
 
     public class CommandLineTests
@@ -72,7 +75,22 @@ namespace XeroSync.Tests
             Assert.False(parser.Switches["level"].Explicit);
         }
 
+        [Fact]
+        public void QuotedProgramNameValueWithASpaceAndAnArgumentAfterABareSwitchKeepTheirPlace()
+        {
+            var options = new SwitchOptions();
+            new CommandLineParser.CommandLineParser(options).Parse("\"C:\\My App\\XeroSync.exe\" -name \"Ann Lee\" -count 2", true);
+            Assert.Equal(("Ann Lee", 2), (options.Name, options.Count));
+
+            options = new SwitchOptions();
+            var parser = new CommandLineParser.CommandLineParser(options);
+            parser.Parse(new[] { "-name", "Ann Lee", "-count", "2", "-verbose", "report.csv" });
+            Assert.Equal(("Ann Lee", 2, true), (options.Name, options.Count, options.Verbose));
+            Assert.Empty(parser.UnmatchedSwitches);
+        }
+
         [Theory]
+        [InlineData("-verbose:maybe")]
         [InlineData("-count abc")]
         [InlineData("-level Medium")]
         [InlineData("-level 7")]

@@ -27,7 +27,8 @@ namespace XeroSync.Tests
                 {"contact":[{"CompanyContactID":1,"FirstName":"Jo","LastName":"Smith","LinkID":"{{User}}"}],
                  "pettycash":[{"PettyCashClaimID":1,"Contact":{"CompanyContactID":1},"ClaimDate":"today-2","Recommended":true,"LinkID":"","Approved":false,"AmountPaid":0,"ClaimItems":[
                         {"CostDate":"today-2","Description":"Paper","Quantity":2,"CostIncTax":11,"TaxCode":"INPUT","AccountCode":"400","DocumentID":3,"Filename":"paper receipt.pdf"},
-                        {"CostDate":"today-1","Description":"Milk","Quantity":1,"CostIncTax":4.5,"TaxCode":"INPUT","AccountCode":"400","DocumentID":0,"Filename":""}]},
+                        {"CostDate":"today-1","Description":"Milk","Quantity":1,"CostIncTax":4.5,"TaxCode":"INPUT","AccountCode":"400","DocumentID":0,"Filename":""},
+                        {"CostDate":"today-1","Description":"Pens","Quantity":1,"CostIncTax":3,"TaxCode":"INPUT","AccountCode":"999","DocumentID":0,"Filename":""}]},
                     {{Claim(2, "ec000000-0000-4000-8000-000000000002")}},{{Claim(3, "ec000000-0000-4000-8000-000000000003")}},{{Claim(4, "ec000000-0000-4000-8000-000000000004")}}],
                  "document":[{"DocumentID":3,"Content":"JVBERi0xLjQ="}]}
                 """,

@@ -123,7 +123,7 @@ namespace XeroSync.Tests
         [Fact]
         public void PaymentsCreditsAndStatusesComeBackFromXero()
         {
-            string bills = string.Join(",", new[] { "B-P", "B-V", "B-D", "SC-A", "SC-V" }.Select((n, i) => $$"""{"PurchaseInvoiceID":{{i + 1}},"InvoiceNo":"{{n}}","VendorID":"S200"}"""));
+            string bills = string.Join(",", new[] { "B-P", "B-V", "B-D", "SC-A", "SC-V", "SC-A1" }.Select((n, i) => $$"""{"PurchaseInvoiceID":{{i + 1}},"InvoiceNo":"{{n}}","VendorID":"S200"}"""));
             standIn.Reset(StandIn.Data(
                 $$"""{"purchaseinvoice":[{"PurchaseInvoiceID":9,"InvoiceNo":"B-P","VendorID":"S300"},{{bills}}]}""",
                 $$"""
@@ -133,6 +133,7 @@ namespace XeroSync.Tests
                     {{XeroBill("B-V", "VOIDED")}},{{XeroBill("B-D", "DELETED")}}],
                  "CreditNotes":[{{XeroBill("SC-A", "AUTHORISED", "CreditNote", ",\"Allocations\":[{\"Amount\":7,\"Date\":\"today-3\"}]")}},{{XeroBill("SC-V", "VOIDED", "CreditNote", ",\"Allocations\":[]")}}],
                  "Payments":[{"PaymentType":"ACCPAYPAYMENT","Status":"AUTHORISED","Date":"today-4","Amount":50,"Invoice":{"InvoiceID":"8b3c4d50-0004-4000-8000-000000000001","InvoiceNumber":"B-P"} },
+                    {"PaymentType":"APCREDITPAYMENT","Status":"AUTHORISED","Date":"today-1","Amount":2,"Invoice":{"InvoiceNumber":"SC-A1","Contact":{"ContactNumber":"S200"} } },
                     {"PaymentType":"APCREDITPAYMENT","Status":"AUTHORISED","Date":"today-1","Amount":3,"Invoice":{"InvoiceNumber":"SC-A","Contact":{"ContactNumber":"S200"} } }]}
                 """));
 
@@ -142,8 +143,8 @@ namespace XeroSync.Tests
             JObject paid = (JObject)caltaNo[1], credit = (JObject)caltaNo[4];
             Assert.Equal((60m, StandIn.Day(-4), true), ((decimal)paid["PaidAmount"], ((string)paid["PaidDate"]).Substring(0, 10), (bool)paid["Approved"]));
             Assert.Equal((10m, StandIn.Day(-1), true), ((decimal)credit["PaidAmount"], ((string)credit["PaidDate"]).Substring(0, 10), (bool)credit["Approved"]));
-            Assert.Equal(new bool?[] { null, null, true, true, null, true }, caltaNo.Select(b => (bool?)b["Voided"]));
-            Assert.Null(caltaNo[0]["PaidAmount"]);
+            Assert.Equal(new bool?[] { null, null, true, true, null, true, null }, caltaNo.Select(b => (bool?)b["Voided"]));
+            Assert.Equal((null, 2m), ((decimal?)caltaNo[0]["PaidAmount"], (decimal)caltaNo[6]["PaidAmount"]));
         }
 
         [Fact]

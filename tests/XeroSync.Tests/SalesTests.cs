@@ -129,7 +129,7 @@ namespace XeroSync.Tests
         [Fact]
         public void PaymentsCreditsAndStatusesComeBackFromXero()
         {
-            string invoices = string.Join(",", new[] { "INV-P", "INV-V", "INV-D", "CN-A", "CN-V" }.Select((n, i) => $$"""{"SaleInvoiceID":{{i + 1}},"InvoiceNo":"{{n}}"}"""));
+            string invoices = string.Join(",", new[] { "INV-P", "INV-V", "INV-D", "CN-A", "CN-V", "CN-A1" }.Select((n, i) => $$"""{"SaleInvoiceID":{{i + 1}},"InvoiceNo":"{{n}}"}"""));
             string statuses = string.Join(",", Enumerable.Range(1, 5).Select(Status));
             standIn.Reset(StandIn.Data(
                 $$"""{"saleinvoice":[{{invoices}}],"integrationstatus":[{{statuses}}]}""",
@@ -143,6 +143,7 @@ namespace XeroSync.Tests
                         "Allocations":[{"Amount":11,"Date":"today-3"}]},
                     {"CreditNoteID":"9b3c4d50-0002-4000-8000-000000000002","Type":"ACCRECCREDIT","CreditNoteNumber":"CN-V","Contact":{{D200}},"Date":"today-6","Status":"VOIDED","Allocations":[]}],
                  "Payments":[{"PaymentType":"ACCRECPAYMENT","Status":"AUTHORISED","Date":"today-5","Amount":30,"Invoice":{"InvoiceID":"8b3c4d50-0002-4000-8000-000000000001","InvoiceNumber":"INV-P"} },
+                    {"PaymentType":"ARCREDITPAYMENT","Status":"AUTHORISED","Date":"today-2","Amount":4,"Invoice":{"InvoiceNumber":"CN-A1"} },
                     {"PaymentType":"ARCREDITPAYMENT","Status":"AUTHORISED","Date":"today-2","Amount":5,"Invoice":{"InvoiceNumber":"CN-A"} }]}
                 """));
 
@@ -152,6 +153,7 @@ namespace XeroSync.Tests
             JObject paid = StandIn.Find(caltaNo, "InvoiceNo", "INV-P"), credit = StandIn.Find(caltaNo, "InvoiceNo", "CN-A");
             Assert.Equal((41m, StandIn.Day(-3), true), ((decimal)paid["PaidAmount"], ((string)paid["PaidDate"]).Substring(0, 10), (bool)paid["Approved"]));
             Assert.Equal((16m, StandIn.Day(-2), true), ((decimal)credit["PaidAmount"], ((string)credit["PaidDate"]).Substring(0, 10), (bool)credit["Approved"]));
+            Assert.Equal(4m, (decimal)StandIn.Find(caltaNo, "InvoiceNo", "CN-A1")["PaidAmount"]);
             Assert.True(new[] { "INV-V", "INV-D", "CN-V" }.All(n => (bool?)StandIn.Find(caltaNo, "InvoiceNo", n)["Voided"] == true));
             Assert.Contains("Credit Note CN-A approved", output);
         }
