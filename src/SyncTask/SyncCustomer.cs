@@ -97,10 +97,12 @@ namespace XeroSync.SyncTask
                 foreach(XeroSync.Model.Customer customer in XeroSync.caltaNo.MelbenixConnection.Instance.Customer.ListByVersion(XeroSync.XeroCustom.XeroConnection.Instance.Client.LastSyncVersion))
                 {
                     // The update is sent to the contact's ID, so the contact is first found by
-                    // its contact number.
+                    // its contact number; a customer without one is not looked up.
+                    if(customer.DebtorCode == "")
+                        continue;
                     string where = string.Format("ContactNumber == \"{0}\"", customer.DebtorCode);
                     Contacts contacts = XeroCustom.XeroConnection.Instance.API.GetContactsAsync(XeroCustom.XeroConnection.Instance.Client.AccessToken, XeroCustom.XeroConnection.Instance.Client.TenantID, null, where, null, null, null, null).GetAwaiter().GetResult();
-                    if(customer.DebtorCode != "" && contacts != null && contacts._Contacts.Count > 0)
+                    if(contacts != null && contacts._Contacts.Count > 0)
                         this.UpdateCustomer(contacts._Contacts.First<Contact>().ContactID, customer);
                 }
             }

@@ -114,10 +114,13 @@ namespace XeroSync.SyncTask
                     foreach (Supplier supplier in suppliers)
                     {
                         // The update is sent to the contact's ID, so the contact is first found
-                        // by its contact number (the vendor code).
+                        // by its contact number (the vendor code); a supplier without one is not
+                        // looked up.
+                        if (supplier.VendorCode == "")
+                            continue;
                         var where = string.Format("ContactNumber == \"{0}\"", supplier.VendorCode);
                         Contacts contacts = XeroConnection.Instance.API.GetContactsAsync(XeroConnection.Instance.Client.AccessToken, XeroConnection.Instance.Client.TenantID, null, where).GetAwaiter().GetResult();
-                        if (supplier.VendorCode != "" && contacts != null && contacts._Contacts.Count > 0)
+                        if (contacts != null && contacts._Contacts.Count > 0)
                             UpdateSupplier(contacts._Contacts.First().ContactID.Value, supplier);
                     }
                 }
