@@ -201,7 +201,7 @@ namespace XeroSync.SyncTask
                     if(!Convert.ToBoolean(response._Contacts.First<Contact>().HasValidationErrors))
                     {
                         Log.Instance.Write(string.Format("Customer {0} imported", customer.CompanyTenant));
-                        XeroSync.caltaNo.MelbenixConnection.Instance.UpdateStatus(new Model.IntegrationStatus { FormCaption = COMPANYFORM, ActionName = CREATECUSTOMER, RecordID = customer.CompanyTenantID, Result = 0 });
+                        XeroSync.caltaNo.MelbenixConnection.Instance.UpdateStatus(new Model.IntegrationStatus { FormCaption = COMPANYFORM, ActionName = CREATECUSTOMER, RecordID = customer.CompanyTenantID, Result = (int)Model.StatusResult.Success });
                     }
                     else
                     {
@@ -306,7 +306,7 @@ namespace XeroSync.SyncTask
                     {
                         Log.Instance.Write(string.Format("Customer {0} updated", customer.CompanyTenant));
                         // Updates record the same create action name as new customers.
-                        XeroSync.caltaNo.MelbenixConnection.Instance.UpdateStatus(new Model.IntegrationStatus { FormCaption = COMPANYFORM, ActionName = CREATECUSTOMER, RecordID = customer.CompanyTenantID, Result = 0 });
+                        XeroSync.caltaNo.MelbenixConnection.Instance.UpdateStatus(new Model.IntegrationStatus { FormCaption = COMPANYFORM, ActionName = CREATECUSTOMER, RecordID = customer.CompanyTenantID, Result = (int)Model.StatusResult.Success });
                     }
                     else
                     {

@@ -48,9 +48,9 @@ namespace XeroSync.SyncTask
 
                 foreach (var invoice in invoices)
                 {
-                    // A PurchaseInvoiceType of 2 routes the record to credit note creation; every
+                    // Only the credit note type routes the record to credit note creation; every
                     // other value creates a bill.
-                    if (invoice.PurchaseInvoiceType == 2)
+                    if (invoice.PurchaseInvoiceType == XeroSync.Model.PurchaseInvoice.INVOICETYPE_CREDITNOTE)
                         CreateCreditNote(invoice);
                     else
                         CreatePurchaseInvoice(invoice);
@@ -81,9 +81,9 @@ namespace XeroSync.SyncTask
 
                 foreach (var invoice in invoices)
                 {
-                    // A PurchaseInvoiceType of 2 routes the record to credit note creation; every
+                    // Only the credit note type routes the record to credit note creation; every
                     // other value creates a bill.
-                    if (invoice.PurchaseInvoiceType == 2)
+                    if (invoice.PurchaseInvoiceType == XeroSync.Model.PurchaseInvoice.INVOICETYPE_CREDITNOTE)
                         CreateCreditNote(invoice);
                     else
                         CreatePurchaseInvoice(invoice);
@@ -188,7 +188,7 @@ namespace XeroSync.SyncTask
                                 // The facilities status is set only after a clean import and
                                 // before documents are uploaded, so a failed attachment does not
                                 // undo the recorded success.
-                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASENVOICE, RecordID = invoice.PurchaseInvoiceID, Result = 0 });
+                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASENVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
 
                                 foreach (Document doc in invoice.Documents)
                                 {
@@ -314,7 +314,7 @@ namespace XeroSync.SyncTask
                                 Log.Instance.Write(String.Format("Credit Note {0} for supplier {1} imported", invoice.InvoiceNo, invoice.VendorID));
                                 // Credit notes record their status under the same form and action
                                 // names that invoices use.
-                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASENVOICE, RecordID = invoice.PurchaseInvoiceID, Result = 0 });
+                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASENVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
 
                                 foreach (Document doc in invoice.Documents)
                                 {
@@ -393,13 +393,13 @@ namespace XeroSync.SyncTask
                             else
                             {
                                 Log.Instance.Write(String.Format("Purchase Invoice {0} for supplier {1} approved", invoice.InvoiceNo, invoice.VendorID));
-                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = 0 });
+                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
                             }
                         }
                     }
                     else
                     {
-                        MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = 0 });
+                        MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
                         Log.Instance.Write(String.Format("Purchase Invoice {0} already authorised for supplier {1}", invoice.InvoiceNo, invoice.VendorID));
                     }
                 }
@@ -433,7 +433,7 @@ namespace XeroSync.SyncTask
                     // notes are sent back with a status change.
                     if (localCreditNotes._CreditNotes.First().Status == CreditNote.StatusEnum.AUTHORISED || localCreditNotes._CreditNotes.First().Status == CreditNote.StatusEnum.PAID)
                     {
-                        MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = 0 });
+                        MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
                         Log.Instance.Write(String.Format("Credit Note {0} already authorised for supplier {1}", invoice.InvoiceNo, invoice.VendorID));
                     }
                     else
@@ -456,7 +456,7 @@ namespace XeroSync.SyncTask
                             else
                             {
                                 Log.Instance.Write(String.Format("Credit Note {0} for supplier {1} approved", invoice.InvoiceNo, invoice.VendorID));
-                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = 0 });
+                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = APPROVEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
                             }
                         }
                     }

@@ -40,9 +40,9 @@ namespace XeroSync.SyncTask
             {
                 foreach (SaleInvoice saleInvoice in MelbenixConnector.Instance.SaleInvoice.List())
                 {
-                    // A SaleInvoiceType of 2 is sent as a credit note. Every other value,
+                    // Only the credit note type is sent as a credit note. Every other value,
                     // including unexpected ones, is sent as an invoice.
-                    if (saleInvoice.SaleInvoiceType == 2) 
+                    if (saleInvoice.SaleInvoiceType == SaleInvoice.INVOICETYPE_CREDITNOTE)
                         CreateCreditNote(saleInvoice);
                     else
                         CreateSaleInvoice(saleInvoice);
@@ -85,7 +85,7 @@ namespace XeroSync.SyncTask
                             FormCaption = SALEINVOICEFORM,
                             ActionName = CREATESALEINVOICE,
                             RecordID = invoice.SaleInvoiceID,
-                            Result = 0
+                            Result = (int)StatusResult.Success
                         });
                         Log.Instance.Write($"Sales Invoice {invoice.InvoiceNo} already imported for debtor {invoice.DebtorID}");
                     }
@@ -146,7 +146,7 @@ namespace XeroSync.SyncTask
                                     FormCaption = SALEINVOICEFORM,
                                     ActionName = CREATESALEINVOICE,
                                     RecordID = invoice.SaleInvoiceID,
-                                    Result = 0
+                                    Result = (int)StatusResult.Success
                                 });
                                 foreach (Document doc in invoice.Documents)
                                 {
@@ -214,7 +214,7 @@ namespace XeroSync.SyncTask
                                 FormCaption = SALEINVOICEFORM,
                                 ActionName = CREATESALEINVOICE,
                                 RecordID = invoice.SaleInvoiceID,
-                                Result = 0
+                                Result = (int)StatusResult.Success
                             });
                             Log.Instance.Write($"Credit Note {invoice.InvoiceNo} already imported for debtor {invoice.DebtorID}");
                         }
@@ -267,7 +267,7 @@ namespace XeroSync.SyncTask
                                         FormCaption = SALEINVOICEFORM,
                                         ActionName = CREATESALEINVOICE,
                                         RecordID = invoice.SaleInvoiceID,
-                                        Result = 0
+                                        Result = (int)StatusResult.Success
                                     });
                                     foreach (Document doc in invoice.Documents)
                                     {
@@ -365,7 +365,7 @@ namespace XeroSync.SyncTask
                                 FormCaption = SALEINVOICEFORM,
                                 ActionName = VOIDINVOICE,
                                 RecordID = invoice.SaleInvoiceID,
-                                Result = 0
+                                Result = (int)StatusResult.Success
                             });
                         }
                     }

@@ -240,7 +240,7 @@ namespace XeroSync.SyncTask
                         Log.Instance.Write(string.Format("Supplier {0} imported", supplier.CompanyName));
                         // Records success against the local company; nothing is recorded when
                         // validation fails.
-                        var status = new IntegrationStatus() { FormCaption = COMPANYFORM, ActionName = CREATESUPPLIER, RecordID = supplier.CompanyID, Result = 0 };
+                        var status = new IntegrationStatus() { FormCaption = COMPANYFORM, ActionName = CREATESUPPLIER, RecordID = supplier.CompanyID, Result = (int)StatusResult.Success };
                         MelbenixConnection.Instance.UpdateStatus(status);
                     }
                 }
@@ -356,7 +356,7 @@ namespace XeroSync.SyncTask
                     {
                         Log.Instance.Write(string.Format("Supplier {0} updated", supplier.CompanyName));
                         // Logs the update under the same create-supplier action name.
-                        var status = new IntegrationStatus() { FormCaption = COMPANYFORM, ActionName = CREATESUPPLIER, RecordID = supplier.CompanyID, Result = 0 };
+                        var status = new IntegrationStatus() { FormCaption = COMPANYFORM, ActionName = CREATESUPPLIER, RecordID = supplier.CompanyID, Result = (int)StatusResult.Success };
                         MelbenixConnection.Instance.UpdateStatus(status);
                     }
                 }
