@@ -51,7 +51,7 @@ namespace XeroSync
                     // and nothing is synced.
                     if(Options.Instance.RequestAccess)
                     {
-                        if(MelbenixConnection.Instance.Xero.SendAuthorisationRequst())
+                        if(MelbenixConnection.Instance.Xero.SendAuthorisationRequest())
                             Console.WriteLine("Authorisation request send successfully");
                         return;
                     }

@@ -13,7 +13,7 @@ namespace XeroSync.SyncTask
     public class SyncPurchaseInvoice : Task
     {
         private const string PURCHASEINVOICEFORM = "Purchase Invoice Details";
-        private const string CREATEPURCHASENVOICE = "Approve Purchase Invoice";
+        private const string CREATEPURCHASEINVOICE = "Approve Purchase Invoice";
         private const string APPROVEPURCHASEINVOICE = "Approve Purchase Invoice";
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace XeroSync.SyncTask
                                 // The facilities status is set only after a clean import and
                                 // before documents are uploaded, so a failed attachment does not
                                 // undo the recorded success.
-                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASENVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
+                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
 
                                 foreach (Document doc in invoice.Documents)
                                 {
@@ -314,7 +314,7 @@ namespace XeroSync.SyncTask
                                 Log.Instance.Write(String.Format("Credit Note {0} for supplier {1} imported", invoice.InvoiceNo, invoice.VendorID));
                                 // Credit notes record their status under the same form and action
                                 // names that invoices use.
-                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASENVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
+                                MelbenixConnection.Instance.UpdateStatus(new IntegrationStatus { FormCaption = PURCHASEINVOICEFORM, ActionName = CREATEPURCHASEINVOICE, RecordID = invoice.PurchaseInvoiceID, Result = (int)StatusResult.Success });
 
                                 foreach (Document doc in invoice.Documents)
                                 {

@@ -55,7 +55,7 @@ namespace XeroSync.caltaNo
 		/// <summary>
 		/// True only when the service answers with a success status; the response body is ignored.
 		/// </summary>
-		public bool SendAuthorisationRequst()
+		public bool SendAuthorisationRequest()
         {
 			Log.Instance.Write("Send Authorisation request started");
 			Log.Instance.Indent();
