@@ -28,11 +28,11 @@ namespace XeroSync
                     return;
                 }
 
-                //Explicitly add TLS 1.2 (value 3072), so that stays forward
-                System.Net.ServicePointManager.SecurityProtocol |= (System.Net.SecurityProtocolType)(System.Net.SecurityProtocolType.Tls12);
+                //Explicitly add TLS 1.2 (value 3072), so that it stays enabled
+                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
 
-                //Remove TLS 1.1 and 1.0 (values 192 and 768), so that stays remove
-                System.Net.ServicePointManager.SecurityProtocol &= ~(System.Net.SecurityProtocolType)(System.Net.SecurityProtocolType.Tls11 | (System.Net.SecurityProtocolType)System.Net.SecurityProtocolType.Tls);
+                //Remove TLS 1.1 and 1.0 (values 768 and 192), so that they stay disabled
+                System.Net.ServicePointManager.SecurityProtocol &= ~(System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls);
 
                 // Create the default command line parser using the Options class (handles all arguments)
                 CommandLineParser.CommandLineParser parser = new CommandLineParser.CommandLineParser(Options.Instance);

@@ -273,7 +273,7 @@ namespace XeroSync.SyncTask
                         newCreditNote.Date = invoice.InvoiceDate;
 
                         if (invoice.PaymentDueDate != null)
-                            newCreditNote.DueDate = Convert.ToDateTime(invoice.PaymentDueDate);
+                            newCreditNote.DueDate = invoice.PaymentDueDate;
 
                         newCreditNote.CreditNoteNumber = invoice.InvoiceNo;
                         newCreditNote.Status = CreditNote.StatusEnum.AUTHORISED;

@@ -399,7 +399,7 @@ namespace XeroSync.SyncTask
                 // The filter keeps only invoices with some payment or credit, dated from the
                 // configured start date. Invoices that were never paid are not sent, so their
                 // local paid amount is not reset.
-                string opt = $"TYPE == \"ACCREC\" AND (AMOUNTPAID > 0 OR AMOUNTCREDITED > 0) AND DATE >= DateTime({dateFrom.Year}, {dateFrom.Month}, {dateFrom.Day})"; ;
+                string opt = $"TYPE == \"ACCREC\" AND (AMOUNTPAID > 0 OR AMOUNTCREDITED > 0) AND DATE >= DateTime({dateFrom.Year}, {dateFrom.Month}, {dateFrom.Day})";
                 Invoices invoices = XeroCustom.XeroConnection.Instance.API.GetInvoicesAsync(XeroCustom.XeroConnection.Instance.Client.AccessToken, XeroCustom.XeroConnection.Instance.Client.TenantID, page: page, where: opt).GetAwaiter().GetResult();
                 // Pages are requested until one comes back empty. Updates already made on earlier
                 // pages stay if a later page throws.
@@ -545,7 +545,7 @@ namespace XeroSync.SyncTask
             {
                 DateTime dateFrom = Settings.InvoiceStartDate();
                 int page = 1;
-                string opt = $"TYPE == \"ACCREC\" AND DATE >= DateTime({dateFrom.Year}, {dateFrom.Month}, {dateFrom.Day}) AND (STATUS == \"VOIDED\" OR STATUS == \"DELETED\" OR STATUS = \"AUTHORISED\")"; ;
+                string opt = $"TYPE == \"ACCREC\" AND DATE >= DateTime({dateFrom.Year}, {dateFrom.Month}, {dateFrom.Day}) AND (STATUS == \"VOIDED\" OR STATUS == \"DELETED\" OR STATUS = \"AUTHORISED\")";
                 Invoices invoices = XeroCustom.XeroConnection.Instance.API.GetInvoicesAsync(XeroCustom.XeroConnection.Instance.Client.AccessToken, XeroCustom.XeroConnection.Instance.Client.TenantID, page: page, where: opt).GetAwaiter().GetResult();
                 while (invoices != null && invoices._Invoices.Count > 0)
                 {

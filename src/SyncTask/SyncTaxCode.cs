@@ -65,7 +65,7 @@ namespace XeroSync.SyncTask
             var taxCode = new TaxCode();
             taxCode.Description = taxRate.Name;
             taxCode.LinkCode = taxRate.TaxType;
-            taxCode.Rate = rate.HasValue ? Convert.ToDecimal(rate) : Decimal.Zero;
+            taxCode.Rate = rate.HasValue ? rate.Value : Decimal.Zero;
             taxCode.InActive = false;
             MelbenixConnection.Instance.TaxCode.Create(taxCode);
         }
@@ -81,13 +81,13 @@ namespace XeroSync.SyncTask
             }
             // Only a DELETED status makes the local code inactive; new codes are always created
             // active.
-            var inActive = taxRate.Status == TaxRate.StatusEnum.DELETED ? true : false;
+            var inActive = taxRate.Status == TaxRate.StatusEnum.DELETED;
 
             var taxCode = new TaxCode();
             taxCode.TaxCodeID = taxCodeID;
             taxCode.Description = taxRate.Name;
             taxCode.LinkCode = taxRate.TaxType;
-            taxCode.Rate = rate.HasValue ? Convert.ToDecimal(rate) : Decimal.Zero;
+            taxCode.Rate = rate.HasValue ? rate.Value : Decimal.Zero;
             taxCode.InActive = inActive;
             MelbenixConnection.Instance.TaxCode.Update(taxCode);
         }
