@@ -723,18 +723,18 @@ namespace XeroSync.SyncTask
                     {
                         // Refunds of the same credit note number and supplier land on the same
                         // entry and their amounts are combined.
-                        var creditNote = payAllocs.Find(x => x.InvoiceNo == payment.Invoice.InvoiceNumber && x.VendorCode == payment.Invoice.Contact.ContactNumber);
+                        var existingAlloc = payAllocs.Find(x => x.InvoiceNo == payment.Invoice.InvoiceNumber && x.VendorCode == payment.Invoice.Contact.ContactNumber);
 
-                        if (creditNote != null)
+                        if (existingAlloc != null)
                         {
                             // A credit note with several refund payments becomes one entry:
                             // amounts are summed and the latest payment date is kept. For example,
                             // refunds of 30 and 20 give one entry of 50.
-                            creditNote.PaidAmount += Convert.ToDecimal(payment.Amount);
+                            existingAlloc.PaidAmount += Convert.ToDecimal(payment.Amount);
 
-                            if (payment.Date > creditNote.PaidDate)
+                            if (payment.Date > existingAlloc.PaidDate)
                             {
-                                creditNote.PaidDate = Convert.ToDateTime(payment.Date);
+                                existingAlloc.PaidDate = Convert.ToDateTime(payment.Date);
                             }
                         }
                         else

@@ -220,15 +220,15 @@ namespace XeroSync.SyncTask
                         }
                         else
                         {
-                           CreditNote xInv = new CreditNote();
-                            xInv.Type = CreditNote.TypeEnum.ACCRECCREDIT;
-                            xInv.Contact = contacts._Contacts.First();
-                            xInv.Date = invoice.InvoiceDate;
-                            xInv.DueDate = invoice.DueDate;
-                            xInv.CreditNoteNumber = invoice.InvoiceNo;
-                            xInv.Status = CreditNote.StatusEnum.AUTHORISED;
-                            xInv.LineAmountTypes = Xero.NetStandard.OAuth2.Model.Accounting.LineAmountTypes.Exclusive;
-                            xInv.LineItems = new List<LineItem>();
+                            CreditNote xCreditNote = new CreditNote();
+                            xCreditNote.Type = CreditNote.TypeEnum.ACCRECCREDIT;
+                            xCreditNote.Contact = contacts._Contacts.First();
+                            xCreditNote.Date = invoice.InvoiceDate;
+                            xCreditNote.DueDate = invoice.DueDate;
+                            xCreditNote.CreditNoteNumber = invoice.InvoiceNo;
+                            xCreditNote.Status = CreditNote.StatusEnum.AUTHORISED;
+                            xCreditNote.LineAmountTypes = Xero.NetStandard.OAuth2.Model.Accounting.LineAmountTypes.Exclusive;
+                            xCreditNote.LineItems = new List<LineItem>();
 
                             foreach (SaleInvoiceItem item in invoice.InvoiceItems)
                             {
@@ -241,12 +241,12 @@ namespace XeroSync.SyncTask
                                 li.UnitAmount = Math.Abs(item.TotalExcGST);
                                 li.AccountCode = item.AccountCode;
                                 li.TaxType = item.TaxCode;
-                                xInv.LineItems.Add(li);
+                                xCreditNote.LineItems.Add(li);
                             }
 
                             CreditNotes saveCreditNotes = new CreditNotes();
                             saveCreditNotes._CreditNotes = new List<CreditNote>();
-                            saveCreditNotes._CreditNotes.Add(xInv);
+                            saveCreditNotes._CreditNotes.Add(xCreditNote);
                             CreditNotes response = XeroCustom.XeroConnection.Instance.API.CreateCreditNotesAsync(XeroCustom.XeroConnection.Instance.Client.AccessToken, XeroCustom.XeroConnection.Instance.Client.TenantID, saveCreditNotes, summarizeErrors: false).GetAwaiter().GetResult();
                             if (response != null && response._CreditNotes.Count > 0)
                             {
